@@ -1,4 +1,3 @@
-using NationalInstruments.Host;
 using System.ComponentModel.Composition;
 
 namespace NationalInstruments.Diagnostics.HttpServiceLocator

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel.Composition;
 using System.Net.Sockets;
 using NationalInstruments.Core;
-using NationalInstruments.Core.Expressions;
 using NationalInstruments.Core.Web;
 using NationalInstruments.Restricted.FeatureToggles;
 
