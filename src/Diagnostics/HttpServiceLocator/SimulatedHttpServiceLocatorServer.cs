@@ -106,6 +106,7 @@ namespace NationalInstruments.Diagnostics.HttpServiceLocator
                 // Only GET is served; any other method closes without a reply.
                 if (request.Method != "GET")
                 {
+                    tcpClient.Close();
                     return;
                 }
 
