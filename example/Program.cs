@@ -5,7 +5,6 @@ using System;
 using System.ComponentModel.Composition.Hosting;
 using System.ComponentModel.Composition.Primitives;
 using NationalInstruments.Core.Web;
-using NationalInstruments.Diagnostics.HttpServiceLocator;
 using NationalInstruments.FeatureToggles;
 using NationalInstruments.Restricted.FeatureToggles;
 
