@@ -24,7 +24,23 @@ namespace NationalInstruments.Diagnostics.HttpServiceLocator
             }
             // Value is read outside the lock, so construction of the server may run after the lock
             // is dropped; Lazy makes concurrent readers get a single instance.
-            return _lazyInstance.Value;
+            try
+            {
+                return _lazyInstance.Value;
+            }
+            catch
+            {
+                // A server that failed to start is given back, so a later Acquire makes a new one.
+                using (_lock.Acquire())
+                {
+                    _refCount -= 1;
+                    if (_refCount == 0)
+                    {
+                        _lazyInstance = null;
+                    }
+                }
+                throw;
+            }
         }
 
         public static void Release()
