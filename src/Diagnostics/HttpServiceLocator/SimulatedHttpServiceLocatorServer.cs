@@ -106,7 +106,6 @@ namespace NationalInstruments.Diagnostics.HttpServiceLocator
                 // Only GET is served; any other method closes without a reply.
                 if (request.Method != "GET")
                 {
-                    tcpClient.Close();
                     return;
                 }
 
@@ -138,7 +137,7 @@ namespace NationalInstruments.Diagnostics.HttpServiceLocator
                         break;
                     default:
                         Log.ReportError(893777432, "GetRequestType should have asserted if an unknown method type is received");
-                        response = null;
+                        response.StatusCode = HttpStatusCode.BadRequest;
                         break;
                 }
 
@@ -162,6 +161,10 @@ namespace NationalInstruments.Diagnostics.HttpServiceLocator
             }
             catch (IOException)
             {
+            }
+            finally
+            {
+                tcpClient.Close();
             }
         }
 
@@ -227,8 +230,8 @@ namespace NationalInstruments.Diagnostics.HttpServiceLocator
 
         /// <summary>
         /// Reads one byte at a time, so bytes above 127 become single Latin-1 chars rather than
-        /// decoded UTF-8. CR is dropped and LF ends the line; at end of stream it sleeps and
-        /// retries until cancelled, so it never returns null.
+        /// decoded UTF-8. CR is dropped and LF ends the line; a stream that ends first throws an
+        /// IOException.
         /// </summary>
         private string Readline(Stream stream, CancellationToken token)
         {
@@ -248,8 +251,7 @@ namespace NationalInstruments.Diagnostics.HttpServiceLocator
                 }
                 else if(nextChar == -1)
                 {
-                    Thread.Sleep(1);
-                    continue;
+                    throw new IOException("connection closed before the end of the http line");
                 }
                 else
                 {
