@@ -12,7 +12,7 @@ namespace NationalInstruments.Diagnostics.HttpServiceLocator
     /// </summary>
     [Export(typeof(IHttpServiceLocatorPortProvider))]
     [PartMetadata("RootContainer", "")]
-    [PartMetadata("ExportIdentifier", "{4B16D798-18A9-49CE-B3B7-D4C59E5DB242}")]
+    [PartMetadata("ExportIdentifier", ExportIdentifierGuid)]
     [PartMetadata("RequiredFeatureToggle", DiagnosticsHttpServiceLocatorFeatureToggles.SimulatedServiceLocator)]
     public sealed class SimulatedHttpServiceLocatorPortProvider : Disposable, IHttpServiceLocatorPortProvider
     {

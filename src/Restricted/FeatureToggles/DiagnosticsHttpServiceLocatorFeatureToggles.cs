@@ -6,17 +6,17 @@ namespace NationalInstruments.Restricted.FeatureToggles
 
     /// <summary>
     /// Exposes one switch that gates the simulated locator; the port provider's
-    /// RequiredFeatureToggle metadata names the same key, so the two strings must stay in step.
+    /// RequiredFeatureToggle metadata names the same key.
     /// </summary>
     [ExportFeatureToggles]
     [ExposeFeatureToggle(
-        "Simulated Service Locator",
-        "Enable simulated service locator for debugging",
-        "NI.Diagnostics.HttpServiceLocator.FeatureToggles.SimulatedServiceLocator",
+        SimulatedServiceLocatorCategory,
+        SimulatedServiceLocatorDescription,
+        SimulatedServiceLocator,
         CodeReadiness.Private)]
     [PartMetadata(
         "ExportIdentifier",
-        "{675DF955-8DDA-49DA-9CB1-2DC503CFEE14}")]
+        ExportIdentifierKey)]
     public class DiagnosticsHttpServiceLocatorFeatureToggles : FeatureTogglesProvider<DiagnosticsHttpServiceLocatorFeatureToggles>
     {
         /// <summary>
