@@ -352,7 +352,7 @@ namespace NationalInstruments.Diagnostics.HttpServiceLocator
         private static TcpListener StartListener()
         {
             // Tries each port upward from 49215 and keeps the first that binds.
-            for (var port = 49215; port <= 65535; port++)
+            for (var port = 49215; port <= IPEndPoint.MaxPort; port++)
             {
                 try
                 {
@@ -365,7 +365,7 @@ namespace NationalInstruments.Diagnostics.HttpServiceLocator
                     continue;
                 }
             }
-            Log.ReportError(1896860826, $"{nameof(SimulatedHttpServiceLocatorPortProvider)} cannot listen to any port between {49215} and {65535}");
+            Log.ReportError(1896860826, $"{nameof(SimulatedHttpServiceLocatorPortProvider)} cannot listen to any port between 49215 and {IPEndPoint.MaxPort}");
             // Returns null when every port is taken; later Port reads will then fail.
             return null;
         }
