@@ -123,11 +123,10 @@ namespace NationalInstruments.Diagnostics.HttpServiceLocator
                         break;
                     case MethodType.Publish:
                         var serviceLocationInfo = GetDataFromRequestString(relativeRequestString);
-                        _serviceKeyToData[serviceKey] = (serviceLocationInfo);
+                        _serviceKeyToData[serviceKey] = serviceLocationInfo;
                         break;
                     case MethodType.Delete:
-                        KeyValuePair<string, string> removedValue;
-                        _serviceKeyToData.TryRemove(serviceKey, out removedValue);
+                        _serviceKeyToData.TryRemove(serviceKey, out _);
                         break;
                     case MethodType.DeleteTree:
                         TryRemoveKeysWhere(key => key.StartsWith(serviceKey));
@@ -176,8 +175,7 @@ namespace NationalInstruments.Diagnostics.HttpServiceLocator
             {
                 if (predicate(key))
                 {
-                    KeyValuePair<string, string> removedValue;
-                    _serviceKeyToData.TryRemove(key, out removedValue);
+                    _serviceKeyToData.TryRemove(key, out _);
                 }
             }
         }
@@ -401,8 +399,7 @@ namespace NationalInstruments.Diagnostics.HttpServiceLocator
                 {
                     // Body is "name=address" built from the stored pair; a publish whose data did
                     // not parse stores a pair with a null key, so the answer is OK with no body.
-                    var responseContent = serviceLocationInfo.Key + "=" + serviceLocationInfo.Value;
-                    response.Content = responseContent; 
+                    response.Content = serviceLocationInfo.Key + "=" + serviceLocationInfo.Value;
                 }
             }
             else
